@@ -1,0 +1,9 @@
+using System;
+namespace PELDEBEX.Client.Framework.Default.Types
+{
+    public enum ConnectionStatus
+    {
+        Disconnected,
+        Connected
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+namespace PELDEBEX.ServerCluster.Common
+{
+    public enum EntityRelationType
+    {
+        ContactCompany
+    }
+}

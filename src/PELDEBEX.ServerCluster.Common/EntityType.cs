@@ -1,0 +1,9 @@
+using System;
+namespace PELDEBEX.ServerCluster.Common
+{
+    public enum EntityType
+    {
+        Contact,
+        Company
+    }
+}
