@@ -552,6 +552,7 @@ namespace PELDEBEX.Client.Phone.DeviceState
                     if (m_callStates.ContainsKey(callId))
                     {
                         CallInfo callInfo = (CallInfo)m_callStates[callId];
+                        oldStates[i] = callInfo.CallState;
                         callInfo.CallState = CallState.ConferenceLeaving;
                         args.Add(new object[] { this, callInfo.AddressId, callInfo.CallId, callInfo.Clone() });
                     }
