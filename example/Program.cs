@@ -1,18 +1,31 @@
 using System;
+using PELDEBEX.Client.Access.Event;
+using PELDEBEX.Client.Access.Proxy;
+using PELDEBEX.Client.Framework.Default.Types;
 using PELDEBEX.Client.Phone.Device;
 using PELDEBEX.Client.Phone.DeviceState;
 using PELDEBEX.Client.Phone.SIP;
+using PELDEBEX.ServerCluster.Common;
 using PELDEBEX.ServerCluster.Phone;
+using PELDEBEX.ServerCluster.Property;
 
 namespace Example
 {
     /// <summary>
-    /// DeviceState on a simulated SIP phone: an outgoing call and an incoming call.
+    /// DeviceState on a simulated SIP phone: an outgoing call and an incoming call named from a simulated server.
     /// </summary>
     public class Program
     {
         public static void Main()
         {
+            SimulatedServer server = new SimulatedServer();
+            EntityBase acme = new EntityBase {Id = 1, EntityType = EntityType.Company, Name = "Acme Ltd"};
+            EntityBase ann = new EntityBase {Id = 2, EntityType = EntityType.Contact, Name = "Ann Lee"};
+            server.Add(ann, new PhoneNumber("1", "416", null, "5550101", "Ann Lee", false));
+            server.Relate(ann, acme, EntityRelationType.ContactCompany);
+            ServerProvider.Server = server;
+            ClientEvent.InstanceOf().IfConnected = ConnectionStatus.Connected;
+
             SimulatedDevice device = new SimulatedDevice("SIP Phone", 2);
             DeviceState state = new DeviceState(device);
 
