@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -206,7 +207,14 @@ namespace DeviceStateTests
             int callId1 = Connect("212-555-0199");
             m_state.Hold(callId1);
             int callId2 = Connect("101");
+            ConcurrentQueue<int> pending = new ConcurrentQueue<int>();
+            m_state.OnStateCallUpdated += (sender, addressId, id, callInfo) =>
+            {
+                if (callInfo.CallState == CallState.TransferPending)
+                    pending.Enqueue(id);
+            };
             m_state.CompleteTransfer(callId1, callId2);
+            Assert.Equal(new[] {callId1, callId2}, pending.ToArray());
             m_device.WaitForEvents();
             Assert.Empty(m_state.FindCalls());
         }

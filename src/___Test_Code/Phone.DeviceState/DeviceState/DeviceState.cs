@@ -405,7 +405,7 @@ namespace PELDEBEX.Client.Phone.DeviceState
             CallState oldState2 = CallState.Unknown;
             CallState newState = CallState.TransferPending;
 
-            object[] args = new object[0];
+            List<object[]> args = new List<object[]>();
             bool ifTransfer = false;
 
             m_lock.AcquireWriterLock(LockTimeout);
@@ -418,7 +418,7 @@ namespace PELDEBEX.Client.Phone.DeviceState
                     oldState1 = callInfo.CallState;
                     callInfo.CallState = newState;
 
-                    args = new object[] { this, callInfo.AddressId, callInfo.CallId, callInfo.Clone() };
+                    args.Add(new object[] { this, callInfo.AddressId, callInfo.CallId, callInfo.Clone() });
                     ifTransfer = true;
                 }
 
@@ -429,7 +429,7 @@ namespace PELDEBEX.Client.Phone.DeviceState
                     oldState2 = callInfo.CallState;
                     callInfo.CallState = newState;
 
-                    args = new object[] { this, callInfo.AddressId, callInfo.CallId, callInfo.Clone() };
+                    args.Add(new object[] { this, callInfo.AddressId, callInfo.CallId, callInfo.Clone() });
                     ifTransfer = true;
                 }
             }
@@ -439,8 +439,9 @@ namespace PELDEBEX.Client.Phone.DeviceState
             }
 
             if (ifTransfer)
-                if (OnStateCallUpdated != null)
-                    OnStateCallUpdated(args[0], (int) args[1], (int) args[2], (CallInfo) args[3]);
+                foreach (object[] arg in args)
+                    if (OnStateCallUpdated != null)
+                        OnStateCallUpdated(arg[0], (int) arg[1], (int) arg[2], (CallInfo) arg[3]);
 
             InsertCallEvent(callId1);
             InsertCallEvent(callId2);
