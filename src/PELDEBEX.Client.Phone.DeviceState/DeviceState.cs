@@ -392,8 +392,7 @@ namespace PELDEBEX.Client.Phone.DeviceState
 
                 RemoveCallEvent(callId);
                 //restore callinfo
-                newState = oldState;
-                UpdateCallState(callId, newState, out oldState);
+                UpdateCallState(callId, oldState, out oldState);
                 
                 throw;
             }
@@ -901,8 +900,7 @@ namespace PELDEBEX.Client.Phone.DeviceState
                     {
                         caller.Entity = contact;
 
-                        string name = caller.EntityName = CommonDB.GetEntityName(caller.Entity);
-                        caller.Name = name;
+                        caller.Name = caller.EntityName = CommonDB.GetEntityName(caller.Entity);
 
                         //get company
                         EntityBase company =
@@ -933,8 +931,7 @@ namespace PELDEBEX.Client.Phone.DeviceState
                     {
                         caller.Entity = callers[0];
 
-                        string name = caller.EntityName = CommonDB.GetEntityName(caller.Entity);
-                        caller.Name = name;
+                        caller.Name = caller.EntityName = CommonDB.GetEntityName(caller.Entity);
                     }
 
                 }
@@ -1691,11 +1688,10 @@ namespace PELDEBEX.Client.Phone.DeviceState
                 if (m_ifExitReconnect) return;
                 try
                 {
-                    bool ifConnected = true;
                     m_device.reconnectDevice();
                     // wait
                     Thread.Sleep(5000);
-                    if (ifConnected) return;
+                    return;
                 }
                 catch (Exception e)
                 {
