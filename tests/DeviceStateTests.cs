@@ -13,7 +13,7 @@ using Xunit;
 namespace DeviceStateTests
 {
     /// <summary>
-    /// DeviceState's jobs on a simulated SIP device.
+    /// DeviceState's lines and calls on a simulated SIP device.
     /// </summary>
     public class DeviceStateTests : IDisposable
     {
